@@ -1,0 +1,53 @@
+using Microsoft.Identity.Client;
+using System;
+using System.Linq;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class Office365Credentials
+    {
+        public Office365Credentials() { }
+
+        public Office365Credentials(DateTimeOffset validUntilUtc, string accessToken, string email, byte[] serializedTokenCache)
+        {
+            ValidUntilUtc = validUntilUtc;
+            AccessToken = accessToken;
+            Email = email;
+            SerializedTokenCache = serializedTokenCache;
+        }
+
+        public void SetGlobalCredentials(AuthenticationResult authResult, byte[] serializedTokenCache, string serializedTokenCacheFormat)
+        {
+            ValidUntilUtc = authResult.ExpiresOn.ToUniversalTime();
+            Email = authResult.Account.Username;
+            AccessToken = authResult.AccessToken;
+            SerializedTokenCache = serializedTokenCache;
+            SerializedTokenCacheFormat = serializedTokenCacheFormat;
+        }
+
+        public void SetGlobalCredentialsFromTimelineOptions(ExchangeCalendarTimeline timeline)
+        {
+            try
+            {
+                ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc);
+            }
+            catch (FormatException)
+            {
+                ValidUntilUtc = DateTimeOffset.MinValue;
+            }
+            AccessToken = timeline.AccessToken;
+            SerializedTokenCache = (from f in timeline.SerializedTokenCache select (byte)f).ToArray();
+            SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
+        }
+
+        internal DateTimeOffset ValidUntilUtc { get; private set; }
+
+        internal string AccessToken { get; private set; }
+
+        internal string Email { get; private set; }
+
+        internal byte[] SerializedTokenCache { get; private set; }
+
+        internal string SerializedTokenCacheFormat { get; private set; }
+    }
+}

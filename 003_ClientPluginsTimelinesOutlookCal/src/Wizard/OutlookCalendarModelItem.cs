@@ -1,0 +1,39 @@
+using System.ComponentModel;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public class OutlookCalendarModelItem : INotifyPropertyChanged
+    {
+        private bool _isChecked;
+        private OutlookCalendarFolder _outlookCalendarFolder;
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set
+            {
+                if (_isChecked == value)
+                    return;
+                _isChecked = value;
+                OnPropertyChanged("IsChecked");
+            }
+        }
+
+        public OutlookCalendarFolder OutlookCalendarFolder
+        {
+            get => _outlookCalendarFolder;
+            set
+            {
+                if ((object)_outlookCalendarFolder == (object)value)
+                    return;
+                _outlookCalendarFolder = value;
+                OnPropertyChanged("OutlookCalendarFolder");
+            }
+        }
+
+        protected void OnPropertyChanged(string propertyName) =>
+           PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+
+        public event PropertyChangedEventHandler PropertyChanged = delegate { };
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle;
+
+public class AutomaticDestinationWithTimestamp
+{
+    public AutomaticDestination AutomaticDestination { get; }
+    public DateTime Timestamp { get; }
+
+    public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+    {
+        AutomaticDestination = automaticDestination;
+        Timestamp = timestamp;
+    }
+}

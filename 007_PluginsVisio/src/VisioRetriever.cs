@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Finkit.ManicTime.Common.Win32.COM;
+
+namespace Plugins.Visio;
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.UntilProcessExists)]
+public class VisioRetriever : DocumentRetreiverBase
+{
+   const string visioProcessName = "VISIO";
+   const uint rpcServerCallRetryLater = 0x8001010A;
+   readonly Dictionary<string, DocumentInfo> documentInfosCache = [];
+
+   protected override bool CheckForProcess(ApplicationInfo application)
+   {
+      return string.Equals(application.ProcessName, visioProcessName, StringComparison.OrdinalIgnoreCase);
+   }
+
+   DocumentInfo? HandleRequest()
+   {
+      dynamic? visio = null;
+      try
+      {
+         visio = MarshalEx.GetActiveObject("Visio.Application");
+         dynamic? activeWindow = ReflectionDynamicWrapperExtension.ToDynamic(visio).ActiveWindow;
+         dynamic? fullName = ReflectionDynamicWrapperExtension.ToDynamic(activeWindow).Caption;
+         if (string.IsNullOrEmpty(fullName))
+         {
+            return null;
+         }
+
+         return new DocumentInfo
+         {
+            DocumentGroupName = Path.GetFileName(fullName),
+            DocumentName = fullName,
+            DocumentType = "visio"
+         };
+      }
+      finally
+      {
+         if (visio != null)
+         {
+            Marshal.FinalReleaseComObject(visio);
+         }
+      }
+   }
+}
