@@ -13,7 +13,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
-using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.Office365Credentials;
+using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.Office365Credentials;
 
 #endregion
 

@@ -15,7 +15,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
-using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.Office365Credentials;
+using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.Office365Credentials;
 
 #endregion
 

@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -53,5 +55,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {
         }
+
+        /// <summary>The host's timeline with its properties, and the factories of its groups and activities.</summary>
+        public ExchangeCalendarTimeline(Timeline timeline, Func<Group> createGroup, Func<Activity> createActivity)
+            : base(timeline)
+        {
+            CreateGroup = createGroup;
+            CreateActivity = createActivity;
+        }
+
+        public Func<Group> CreateGroup { get; }
+
+        public Func<Activity> CreateActivity { get; }
     }
 }

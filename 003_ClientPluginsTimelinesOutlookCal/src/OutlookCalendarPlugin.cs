@@ -14,7 +14,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
         [TimelineFactory]
-        public void CreateOutlookCalendarTimeline(
+        public Timeline CreateOutlookCalendarTimeline(
             [TimelineType(TimelineTypeName, SourceTypeName)] TimelineType timelineType) => 
             new OutlookCalendarTimeline(
                     timelineType,

@@ -15,6 +15,7 @@ using System.Text;
 using JumpList;
 using JumpList.Automatic;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.CustomTitle
@@ -60,6 +61,27 @@ namespace Plugins.CustomTitle
             IsEnabled = enabled;
             if (enabled)
                 InitializeEncoding();
+        }
+
+        /// <summary>
+        /// The full path of the newest jump-list entry matching the document name, trying the process's last matching jump list first.
+        /// Succeeds with a null path when nothing matches; a failure reading the jump lists is logged and does not succeed.
+        /// </summary>
+        public (string path, bool succeeded) GetRecentFilePathDocument(string documentName, int processId)
+        {
+            try
+            {
+                var jumpList = GetByHandle(processId);
+                var (appId, path, _) = jumpList != null ? Get(jumpList, documentName) : Get(documentName);
+                if (appId != null)
+                    _identifierCache[processId] = appId;
+                return (path, true);
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+                return (null, false);
+            }
         }
 
         /// <summary>
@@ -263,6 +285,14 @@ namespace Plugins.CustomTitle
             // Otherwise only an exact whole-name match passes: "report.docx" against "report.docx"
             // is true, "report.docx.bak" is false.
             return remainder == string.Empty;
+        }
+    }
+
+    internal static class JumpListMatchExtensions
+    {
+        public static bool IsNull(this (string appId, string path, DateTimeOffset? timestamp) match)
+        {
+            return match.appId == null && match.path == null && match.timestamp == null;
         }
     }
 

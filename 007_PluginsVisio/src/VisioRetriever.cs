@@ -26,8 +26,8 @@ public class VisioRetriever : DocumentRetreiverBase
       try
       {
          visio = MarshalEx.GetActiveObject("Visio.Application");
-         dynamic? activeWindow = ReflectionDynamicWrapperExtension.ToDynamic(visio).ActiveWindow;
-         dynamic? fullName = ReflectionDynamicWrapperExtension.ToDynamic(activeWindow).Caption;
+         dynamic? activeWindow = ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(visio).ActiveWindow;
+         dynamic? fullName = ReflectionDynamicWrapperExtension.AsReflectionDynamicWrapper(activeWindow).Caption;
          if (string.IsNullOrEmpty(fullName))
          {
             return null;

@@ -40,8 +40,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     ((GoogleCalendarTimeline)timeline).TimelineKey,
                     () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    startDate: countDate.AsStartDateTime((TimeSpan)dayStartShift),
-                    endDate: countDate.AsEndDateTime((TimeSpan)dayStartShift));
+                    from: countDate.AsStartDateTime((TimeSpan)dayStartShift),
+                    to: countDate.AsEndDateTime((TimeSpan)dayStartShift));
 
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))
                 {

@@ -3,12 +3,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {

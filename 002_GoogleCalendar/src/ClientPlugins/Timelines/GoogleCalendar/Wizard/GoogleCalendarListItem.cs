@@ -1,0 +1,11 @@
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    public class GoogleCalendarListItem
+    {
+        public bool IsChecked { get; set; }
+        public string Summary { get; set; }
+        public string Id { get; set; }
+        public string Description { get; set; }
+        public System.Windows.Media.SolidColorBrush BackgroundColor { get; set; }
+    }
+}
