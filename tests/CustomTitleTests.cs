@@ -50,11 +50,14 @@ public class CustomTitleTests
         var retriever = Retriever(test, "notepad\t^(.*) - Notepad$");
         Assert.Equal("a.txt", retriever.GetDocument(Window("notepad", "a.txt - Notepad")).DocumentName);
 
-        File.WriteAllText(retriever.GetLocalRulesFilePath(), "notepad\t^Editing (.*) - Notepad$");
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        DocumentInfo document;
-        while ((document = retriever.GetDocument(Window("notepad", "Editing b.txt - Notepad", 2)))?.DocumentName != "b.txt" && DateTime.UtcNow < deadline)
-            Thread.Sleep(50);
+        // The watcher may take a moment to start on its subfolders, so the change is made again until it is seen.
+        DocumentInfo document = null;
+        for (var attempt = 0; attempt < 40 && document?.DocumentName != "b.txt"; attempt++)
+        {
+            File.WriteAllText(retriever.GetLocalRulesFilePath(), "notepad\t^Editing (.*) - Notepad$");
+            Thread.Sleep(250);
+            document = retriever.GetDocument(Window("notepad", "Editing b.txt - Notepad", 2));
+        }
         Assert.Equal("b.txt", document?.DocumentName);
     }
 }

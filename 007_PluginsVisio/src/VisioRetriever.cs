@@ -20,6 +20,23 @@ public class VisioRetriever : DocumentRetreiverBase
       return string.Equals(application.ProcessName, visioProcessName, StringComparison.OrdinalIgnoreCase);
    }
 
+   protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+   {
+      try
+      {
+         var documentInfo = HandleRequest();
+         if (documentInfo != null)
+         {
+            documentInfosCache[application.WindowTitle] = documentInfo;
+         }
+         return documentInfo;
+      }
+      catch (COMException ex) when ((uint)ex.ErrorCode == rpcServerCallRetryLater)
+      {
+         return documentInfosCache.TryGetValue(application.WindowTitle, out var cached) ? cached : null;
+      }
+   }
+
    DocumentInfo? HandleRequest()
    {
       dynamic? visio = null;
