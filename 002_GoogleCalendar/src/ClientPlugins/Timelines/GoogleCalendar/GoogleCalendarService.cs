@@ -98,6 +98,7 @@ public class GoogleCalendarService
         var service = new Google.Apis.Calendar.v3.CalendarService(new BaseClientService.Initializer()
         {
             HttpClientInitializer = credential,
+            BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_API_URL"),
             ApplicationName = Resources.ApplicationName
         });
         return service;
