@@ -36,7 +36,7 @@ public class CalendarTests : IClassFixture<CalendarServerFixture>, IDisposable
     private static readonly DateTime Day = new(2026, 12, 18);
     private readonly TestHost test = new();
 
-    public CalendarTests(CalendarServerFixture fixture)
+    public CalendarTests()
     {
         foreach (var file in Directory.GetFiles(Path.Combine(CalendarServerFixture.Samples, "content")))
             File.Copy(file, Path.Combine(ContentDir, Path.GetFileName(file)));

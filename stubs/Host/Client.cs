@@ -78,11 +78,14 @@ namespace Finkit.ManicTime.Client.Views
 
 namespace Finkit.ManicTime.Common.Core
 {
-    public class DelegateCommand(Action execute)
+    /// <summary>Commands are run by the views, which are not shown here: the stand-in keeps only whether one can run.</summary>
+    public class DelegateCommand
     {
-        public bool CanExecute { get; set; } = true;
+        public DelegateCommand(Action execute)
+        {
+        }
 
-        public void Execute() => execute();
+        public bool CanExecute { get; set; } = true;
     }
 }
 

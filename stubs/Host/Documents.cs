@@ -52,7 +52,7 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
     /// <summary>A document remembered for a window: up to date for a while, and for the same process (and title, where the option says so).</summary>
     public class DocumentCache
     {
-        public static TimeSpan Lifetime { get; set; } = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(5);
 
         private readonly ApplicationInfo application;
         private readonly DocumentCacheOption option;
