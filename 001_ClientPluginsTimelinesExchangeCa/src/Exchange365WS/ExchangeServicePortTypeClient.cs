@@ -44,10 +44,6 @@ namespace Exchange365WS
         [MessageBodyMember(Namespace = EwsNamespaces.Messages, Order = 0)]
         public FindItemType FindItem;
 
-        public FindItemRequest()
-        {
-        }
-
         /// <summary>The impersonation, security context, culture, version and time zone headers are not sent.</summary>
         public FindItemRequest(object exchangeImpersonation, object serializedSecurityContext, object mailboxCulture, object requestVersion, DateTimePrecisionType dateTimePrecision, object timeZoneContext, FindItemType findItem)
         {
@@ -64,13 +60,13 @@ namespace Exchange365WS
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
-    public enum DateTimePrecisionType { Seconds, Milliseconds }
+    public enum DateTimePrecisionType { Seconds }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
-    public enum DefaultShapeNamesType { IdOnly, Default, AllProperties }
+    public enum DefaultShapeNamesType { AllProperties }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
-    public enum ItemQueryTraversalType { Shallow, SoftDeleted, Associated }
+    public enum ItemQueryTraversalType { Shallow }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DistinguishedFolderIdNameType { calendar }
