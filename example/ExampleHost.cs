@@ -6,10 +6,13 @@ using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Helpers;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -95,6 +98,24 @@ public class ExampleHost
                 timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         return timeline;
     }
+
+    /// <summary>The timeline's day view through the loader registered for its type.</summary>
+    public Activity[] LoadDayView(Timeline timeline, DateTime from, DateTime to)
+    {
+        var done = new TaskCompletionSource<Activity[]>();
+        SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to, (results, error) =>
+        {
+            if (error != null)
+                done.TrySetException(error);
+            else
+                done.TrySetResult(results[timeline].Activities);
+        });
+        return done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>The timeline's activities for the days from one date to another, through its type's fetcher.</summary>
+    public Activity[] FetchActivities(Timeline timeline, DateTime from, DateTime to) =>
+        SourceTypes.ActivityFetchers[timeline.TypeName].Enumerate(timeline, TimelineDates.FromDate(from), TimelineDates.FromDate(to), null, DefaultNodeBehavior.Include).ToArray();
 
     public static string Describe(Exception exception)
     {

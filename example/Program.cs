@@ -1,10 +1,6 @@
 using System.Globalization;
 using Example;
-using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common.Helpers;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,9 +52,7 @@ switch (arguments[0])
         var to = DateTime.Parse(arguments[3], CultureInfo.InvariantCulture);
         try
         {
-            Print(arguments[0] == "dayview"
-                ? LoadDayView(timeline, from, to)
-                : host.SourceTypes.ActivityFetchers[timeline.TypeName].Enumerate(timeline, TimelineDates.FromDate(from), TimelineDates.FromDate(to), null, DefaultNodeBehavior.Include).ToArray());
+            Print(arguments[0] == "dayview" ? host.LoadDayView(timeline, from, to) : host.FetchActivities(timeline, from, to));
             return 0;
         }
         catch (Exception ex)
@@ -69,19 +63,6 @@ switch (arguments[0])
     default:
         Console.Error.WriteLine("unknown command: " + string.Join(" ", arguments));
         return 2;
-}
-
-Activity[] LoadDayView(Timeline timeline, DateTime from, DateTime to)
-{
-    var done = new TaskCompletionSource<Activity[]>();
-    host.SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to, (results, error) =>
-    {
-        if (error != null)
-            done.TrySetException(error);
-        else
-            done.TrySetResult(results[timeline].Activities);
-    });
-    return done.Task.GetAwaiter().GetResult();
 }
 
 static void Print(IEnumerable<Activity> activities)

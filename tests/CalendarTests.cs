@@ -1,12 +1,8 @@
 using System.Globalization;
 using CalendarServers;
 using ClientPlugins.Timelines.ExchangeCalendar;
-using ClientPlugins.Timelines.GoogleCalendar;
-using Example;
-using Finkit.ManicTime.Common.Helpers;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -53,24 +49,11 @@ public class CalendarTests : IClassFixture<CalendarServerFixture>, IDisposable
 
     private Timeline Sample(string name) => Timeline(File.ReadAllText(Path.Combine(CalendarServerFixture.Samples, name)));
 
-    private Activity[] DayView(Timeline timeline, DateTime from, DateTime to)
-    {
-        var done = new TaskCompletionSource<Activity[]>();
-        test.Host.SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
-            (results, error) =>
-            {
-                if (error != null)
-                    done.TrySetException(error);
-                else
-                    done.TrySetResult(results[timeline].Activities);
-            });
-        return done.Task.GetAwaiter().GetResult().OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
-    }
+    private Activity[] DayView(Timeline timeline, DateTime from, DateTime to) =>
+        test.Host.LoadDayView(timeline, from, to).OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
 
     private Activity[] Activities(Timeline timeline, DateTime from, DateTime to) =>
-        test.Host.SourceTypes.ActivityFetchers[timeline.TypeName]
-            .Enumerate(timeline, TimelineDates.FromDate(from), TimelineDates.FromDate(to), null, DefaultNodeBehavior.Include)
-            .OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
+        test.Host.FetchActivities(timeline, from, to).OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName).ToArray();
 
     private static string[] Lines(IEnumerable<Activity> activities) =>
         activities.Select(a => $"{a.StartTime:yyyy-MM-dd HH:mm} {a.EndTime:yyyy-MM-dd HH:mm} {a.Group.DisplayName} {a.DisplayName}{(a.IsActive ? "" : " inactive")}").ToArray();
