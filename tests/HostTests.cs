@@ -3,6 +3,9 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using ManicTime.Client.Plugins.Yandex;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests;
@@ -42,5 +45,17 @@ public class HostTests
         Assert.Equal(OutlookCalendarPlugin.SourceTypeName, outlook.ActivityGroupSettingsKey);
         Assert.Empty(outlook.OutlookCalendars);
         Assert.IsType<SingleGroupActivity>(new TimelineEntityFactory(host.TimelineTypes).Create<Activity>(outlook));
+    }
+
+    [Fact]
+    public void JobsThatNeedAHiddenStringEndAtTheMissingTables()
+    {
+        var errors = new StringWriter();
+        using var test = new TestHost(errors);
+        Assert.Contains("CustomTitlePlugin: NotSupportedException", errors.ToString());
+
+        var yandex = test.Host.Services.GetServices<IDocumentRetreiver>().OfType<Yandex15UrlRetriever>().Single();
+        var error = Assert.ThrowsAny<Exception>(() => yandex.GetDocument(new ApplicationInfo { ProcessName = "browser", Product = "Yandex" }));
+        Assert.IsType<NotSupportedException>(error.InnerException);
     }
 }
