@@ -148,7 +148,7 @@ public class CalendarTests : IClassFixture<CalendarServerFixture>, IDisposable
             $"{At("2026-12-18T22:00:00+01:00")} 2026-12-19 00:00 Work Release night",
         }, Lines(activities));
         var home = activities.Single(a => a.DisplayName.StartsWith("Dentist")).Group;
-        Assert.Equal(("home", ColorHelperRgb("#16a765")), (home.SourceId, home.Color));
+        Assert.Equal(("home", "Home", ColorHelperRgb("#16a765")), (home.SourceId, home.DisplayKey, home.Color));
         Assert.Contains("Daily", activities.Single(a => a.DisplayName.StartsWith("Standup")).TooltipDescription);
 
         // The next day: the closure doesn't cover it, the trip does.

@@ -24,8 +24,8 @@ public class CustomTitleTests
         var retriever = Retriever(test, string.Join(Environment.NewLine,
             "# comment\tline",
             "notepad\t^(.*) - Notepad$",
-            "winword\t^(.*) - Word$\t\t\t^(.*) - Word$\t\t$1.docx",
-            "excel\t^(.*) - Excel$\t\t\t\t\t\tBook: $1",
+            "winword\t^(.*) - Word$\t^(.*) - Word$\t\t$1.docx",
+            "excel\t^(.*) - Excel$\t\tBook: $1",
             "excel\t^(.*) \\| Sheets$"));
 
         var notepad = retriever.GetDocument(Window("Notepad", "notes.txt - Notepad"));
@@ -59,5 +59,23 @@ public class CustomTitleTests
             document = retriever.GetDocument(Window("notepad", "Editing b.txt - Notepad", 2));
         }
         Assert.Equal("b.txt", document?.DocumentName);
+    }
+
+    [Fact]
+    public void WatcherStopsWhileItsChangeIsHandled()
+    {
+        using var test = new TestHost();
+        var file = Path.Combine(test.ContentDir, "content", "CustomTitle.Mapping.txt");
+        var watcher = new CustomTitleFileWatcher(file);
+        // The retriever stops the watcher under the lock that its change handler takes.
+        var stopped = new TaskCompletionSource<bool>();
+        watcher.Changed += (_, _) => stopped.TrySetResult(Task.Run(watcher.Stop).Wait(TimeSpan.FromSeconds(5)));
+        watcher.Start();
+        for (var attempt = 0; attempt < 40 && !stopped.Task.IsCompleted; attempt++)
+        {
+            File.WriteAllText(file, "");
+            Thread.Sleep(250);
+        }
+        Assert.True(stopped.Task.Wait(TimeSpan.FromSeconds(10)) && stopped.Task.Result);
     }
 }

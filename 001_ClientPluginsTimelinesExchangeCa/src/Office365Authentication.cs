@@ -73,6 +73,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     else
                     {
                         ApplicationLog.WriteError(exc);
+                        throw;
                     }
                 }
         }

@@ -262,6 +262,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                         item = restrictedItems.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, restrictedItems, null);
                     }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folderItems);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
                 }

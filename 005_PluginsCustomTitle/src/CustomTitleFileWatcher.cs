@@ -80,11 +80,13 @@ public class CustomTitleFileWatcher
 
     private void WatcherChanged(object sender, FileSystemEventArgs eventArgs)
     {
+        bool isWatchedFile;
         lock (_lock)
         {
-            if (_watcher != null && string.Compare(eventArgs.FullPath, _watchedFile, StringComparison.OrdinalIgnoreCase) == 0)
-                FireChanged();
+            isWatchedFile = _watcher != null && string.Compare(eventArgs.FullPath, _watchedFile, StringComparison.OrdinalIgnoreCase) == 0;
         }
+        if (isWatchedFile)
+            FireChanged();
     }
 
     private void FileDirRenamed(object sender, RenamedEventArgs e)

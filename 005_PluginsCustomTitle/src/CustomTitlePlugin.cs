@@ -24,7 +24,7 @@ public class CustomTitlePlugin : IDisposable
         var snapshot = appSettings.GetSnapshot();
         OnSettingsChanged(snapshot);
         MigratePluginsFilesFromDataDirToGlobal(
-            Path.Combine(snapshot.DataDir(), "Plugins.CustomTitle"),
+            Path.Combine(snapshot.DataDir(), "Plugins.CustomTitle", "CustomTitle.Mapping.txt"),
             _customTitleRetreiver.GetLocalRulesFilePath());
 
         OnRulesChanged(_customTitleRetreiver.GetLocalRulesFilePath());

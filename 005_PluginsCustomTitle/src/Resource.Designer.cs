@@ -52,7 +52,7 @@ namespace Plugins.CustomTitle {
         /// </summary>
         internal static string DefaultString {
             get {
-                return ResourceManager.GetString("PluginReadMe", resourceCulture);
+                return ResourceManager.GetString("DefaultString", resourceCulture);
             }
         }
     }

@@ -89,7 +89,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 StartDate = from,
                 EndDate = to,
             };
-            return FetchCalendarItems(exchangeService, calendarView);
+            try
+            {
+                return FetchCalendarItems(exchangeService, calendarView);
+            }
+            finally
+            {
+                exchangeService.Abort();
+            }
         }
     }
 }

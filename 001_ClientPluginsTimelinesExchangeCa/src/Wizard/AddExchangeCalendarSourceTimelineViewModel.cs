@@ -314,7 +314,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 timeline.SourceAddress = "";
 
-                Office365CalendarViewModelItem[] selectedCalendars = CalendarList.Where(a => a.IsChecked).ToArray();
+                Office365CalendarViewModelItem[] selectedCalendars = (CalendarList ?? new Office365CalendarViewModelItem[0]).Where(a => a.IsChecked).ToArray();
                 if (!selectedCalendars.Any())
                 {
                     ViewHelper.ShowMessage(Application.Current.MainWindow,
@@ -356,10 +356,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (cancellationTokenSource != null)
+            var source = cancellationTokenSource;
+            if (source != null)
             {
-                cancellationTokenSource.Cancel();
-                cancellationTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
             }
             else
             {

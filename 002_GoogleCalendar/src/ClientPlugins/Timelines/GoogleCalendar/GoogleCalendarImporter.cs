@@ -42,8 +42,8 @@ public class GoogleCalendarImporter
                     .GetDayStartShift();
 
                 var group = createGroup();
-                group.DisplayKey = group.DisplayName;
                 group.DisplayName = calendarEventGroup.Title;
+                group.DisplayKey = group.DisplayName;
 
                 group.SourceId = calendarEventGroup.Id;
                 group.Color = calendarEventGroup.Color;

@@ -63,7 +63,7 @@ public class GoogleCalendarService
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
         var calendarEventGroups = await GoogleApiService.GetCalendarListAsync(service);
         return calendarEventGroups.Items.Select(ToCalendarListItem).ToArray();
     }
@@ -79,7 +79,7 @@ public class GoogleCalendarService
             await this.UpdateColors(timelineKey);
         }
 
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
         var items =
             await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors)
                 .ConfigureAwait(false);
@@ -88,7 +88,7 @@ public class GoogleCalendarService
 
     private async Task UpdateColors(string timelineKey)
     {
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
         this.CalendarColors = await GoogleApiService.GetColorsAsync(service);
     }
 

@@ -136,7 +136,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 this.Title = string.IsNullOrEmpty(this.State.EditedTimeline?.DisplayName)
                     ? Translation.Current[Resources.DefaultTimelineTitle]
                     : this.State.EditedTimeline.DisplayName;
-                await RefreshConnectionAsync();
+                try
+                {
+                    await RefreshConnectionAsync();
+                }
+                catch (Exception exception)
+                {
+                    this.Error = exception;
+                }
             }
             AuthorizeCommand.CanExecute = isNewTimeline;
         }
@@ -168,7 +175,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             try
             {
-                await RefreshConnectionAsync();
+                if (this.oAuthCredential != null)
+                    await RefreshConnectionAsync();
             }
             catch (Exception exception)
             {
@@ -228,7 +236,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             t.DisplayName = String.IsNullOrEmpty(this.Title) ? Translation.Current[Resources.DefaultTimelineTitle] : this.Title;
             t.UpdateInterval = TimeSpan.FromMinutes(5);
             var selectedCalendars = 
-                this.CalendarList.Where(a => a.IsChecked).ToArray();
+                (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(a => a.IsChecked).ToArray();
             if (!selectedCalendars.Any())
             {
                 this.Error = new ArgumentException(Resources.ErrorMinimumOneCalendar);
