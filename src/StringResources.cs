@@ -9,10 +9,6 @@ internal sealed class StringResources
         return StringStore.Instance.Get(id);
     }
 
-    public static string GetString(int id) => GetStringResource(id);
-
-    public static string Lookup(int id) => GetStringResource(id);
-
     public static string XorDecodeString(int key)
     {
         char[] chars = "%\u0012(;".ToCharArray();

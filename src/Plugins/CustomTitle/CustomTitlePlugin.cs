@@ -33,7 +33,7 @@ public class CustomTitlePlugin : IDisposable
 
     private void OnSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
-        var enableRecentDocuments = snapshot.Get<bool?>(StringResources.GetString(24854));
+        var enableRecentDocuments = snapshot.Get<bool?>(StringResources.GetStringResource(24854));
         
         _jumpListRecentFileRetriever.SetIsEnabled(enableRecentDocuments.GetValueOrDefault());
     }
@@ -78,7 +78,7 @@ public class CustomTitlePlugin : IDisposable
             {
                 EnsureDirectoryExists(rulesFilePath);
                 File.WriteAllText(rulesFilePath, Resource.DefaultString);
-                ApplicationLog.WriteInfo(StringResources.GetString(24878), rulesFilePath);
+                ApplicationLog.WriteInfo(StringResources.GetStringResource(24878), rulesFilePath);
             }
         }
         catch (Exception exception)

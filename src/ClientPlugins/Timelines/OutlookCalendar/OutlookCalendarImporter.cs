@@ -143,7 +143,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(ex);
                     application = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
-                var session = application.GetType().InvokeMember(Strings.GetString(16449), BindingFlags.GetProperty, null, application, new object[0]);
+                var session = application.GetType().InvokeMember(StringResources.GetStringResource(16449), BindingFlags.GetProperty, null, application, new object[0]);
 
                 var events = new List<Activity>();
 
@@ -171,18 +171,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 foreach (var outlookCalendar in outlookCalendars)
                 {
                     var folder = outlookCalendar.OutlookCalendarId == null ? 
-                        ns.GetType().InvokeMember(Strings.GetString(17297), BindingFlags.InvokeMethod, null, ns, new object[] { ConstantTable.GetInt(76) }) : 
+                        ns.GetType().InvokeMember(StringResources.GetStringResource(17297), BindingFlags.InvokeMethod, null, ns, new object[] { ResourceTables.GetInt(76) }) : 
                         session.GetType().InvokeMember("GetFolderFromID", BindingFlags.InvokeMethod, null, session, new object[] { outlookCalendar.OutlookCalendarId });
 
                     var folderItems = folder.GetType().InvokeMember("Items", BindingFlags.InvokeMethod, null, folder, null);
 
-                    folderItems.GetType().InvokeMember(Strings.GetString(17362), BindingFlags.InvokeMethod, null, folderItems, new object[] { Strings.GetString(17369), false });
+                    folderItems.GetType().InvokeMember(StringResources.GetStringResource(17362), BindingFlags.InvokeMethod, null, folderItems, new object[] { StringResources.GetStringResource(17369), false });
 
                     folderItems.GetType().InvokeMember("IncludeRecurrences", BindingFlags.SetProperty, null, folderItems, new object[] { true });
 
                     var restrictedItems = folderItems.GetType().InvokeMember("Restrict", BindingFlags.InvokeMethod, null, folderItems, new object[] { filter });
 
-                    var item = restrictedItems.GetType().InvokeMember(Strings.GetString(17355), BindingFlags.InvokeMethod, null, restrictedItems, null);
+                    var item = restrictedItems.GetType().InvokeMember(StringResources.GetStringResource(17355), BindingFlags.InvokeMethod, null, restrictedItems, null);
 
                     var group = getNewGroup();
                     group.Color = outlookCalendar.Color;
@@ -208,14 +208,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
 
                         var name = item.GetType().InvokeMember("Subject", BindingFlags.GetProperty, null, item, null).ToString();
-                        var details = item.GetType().InvokeMember(Strings.GetString(17172), BindingFlags.GetProperty, null, item, null).ToString();
+                        var details = item.GetType().InvokeMember(StringResources.GetStringResource(17172), BindingFlags.GetProperty, null, item, null).ToString();
                         var location = item.GetType().InvokeMember("Location", BindingFlags.GetProperty, null, item, null).ToString();
-                        var sourceId = item.GetType().InvokeMember(Strings.GetString(17182), BindingFlags.GetProperty, null, item, null).ToString();
+                        var sourceId = item.GetType().InvokeMember(StringResources.GetStringResource(17182), BindingFlags.GetProperty, null, item, null).ToString();
                         var body = item.GetType().InvokeMember("Body", BindingFlags.GetProperty, null, item, null).ToString();
 
                         var a = getNewActivity();
                         a.SourceId = sourceId;
-                        a.DisplayName = name + (string.IsNullOrEmpty(location) ? "" : ", " + location + Strings.GetString(17195));
+                        a.DisplayName = name + (string.IsNullOrEmpty(location) ? "" : ", " + location + StringResources.GetStringResource(17195));
 
                         var categories = item.GetType().InvokeMember("Categories", BindingFlags.GetProperty, null, item, null).ToString();
                         if (useCategories)
@@ -241,7 +241,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         a.TooltipDescription = (string.IsNullOrEmpty(details) && string.IsNullOrEmpty(body)) ?
                             "" :
                             (string.IsNullOrEmpty(details)) ? body :
-                            (string.IsNullOrEmpty(body)) ? Strings.GetString(17197) + details : Strings.GetString(17197) + details + Environment.NewLine + body;
+                            (string.IsNullOrEmpty(body)) ? StringResources.GetStringResource(17197) + details : StringResources.GetStringResource(17197) + details + Environment.NewLine + body;
                         a.DetailsDescription = a.DisplayName.GetPluginDetailsDescription(a.TooltipDescription);
                         a.TooltipDescription = a.DisplayName.GetPluginTooltipDescription(a.TooltipDescription);
 

@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 updateInterval = value;
-                OnPropertyChanged(ResourceStrings.Lookup(35954));
+                OnPropertyChanged(StringResources.GetStringResource(35954));
             }
         }
 
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 title = value;
-                OnPropertyChanged(ResourceStrings.Lookup(36483));
+                OnPropertyChanged(StringResources.GetStringResource(36483));
             }
         }
 
@@ -68,7 +68,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 connectionStatusVisible = value;
-                OnPropertyChanged(ResourceStrings.Lookup(36569));
+                OnPropertyChanged(StringResources.GetStringResource(36569));
             }
         }
 
@@ -82,7 +82,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 isAuthSuccess = value;
-                OnPropertyChanged(ResourceStrings.Lookup(36593));
+                OnPropertyChanged(StringResources.GetStringResource(36593));
             }
         }
 
@@ -96,7 +96,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 error = value;
-                OnPropertyChanged(ResourceStrings.Lookup(36607));
+                OnPropertyChanged(StringResources.GetStringResource(36607));
             }
         }
 
@@ -110,7 +110,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 noCalendarsSelectedMessageVisible = value;
-                OnPropertyChanged(ResourceStrings.Lookup(35077));
+                OnPropertyChanged(StringResources.GetStringResource(35077));
             }
         }
 
@@ -124,7 +124,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 connectionErrorHelpTopic = value;
-                OnPropertyChanged(ResourceStrings.Lookup(35125));
+                OnPropertyChanged(StringResources.GetStringResource(35125));
             }
         }
 
@@ -138,7 +138,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 calendarListVisible = value;
-                OnPropertyChanged(ResourceStrings.Lookup(35177));
+                OnPropertyChanged(StringResources.GetStringResource(35177));
             }
         }
 
@@ -152,7 +152,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
 
                 calendarList = value;
-                OnPropertyChanged(ResourceStrings.Lookup(35251));
+                OnPropertyChanged(StringResources.GetStringResource(35251));
             }
         }
 
@@ -169,15 +169,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.authentication = authentication;
             calendarService = office365CalenderService;
 
-            Name = Translation.Current[ResourceStrings.Lookup(35262)];
-            Title = Translation.Current[ResourceStrings.Lookup(35262)];
-            UpdateInterval = ResourceStrings.Lookup(35305);
+            Name = Translation.Current[StringResources.GetStringResource(35262)];
+            Title = Translation.Current[StringResources.GetStringResource(35262)];
+            UpdateInterval = StringResources.GetStringResource(35305);
             HelpTopic = WebTopics.HelpAddExchangeTimeline;
 
-            IsAuthSuccess = EmbeddedData.GetInt(3) != 0;
+            IsAuthSuccess = ResourceTables.GetInt(3) != 0;
             TestConnectionCommand = new DelegateCommand(Authenticate)
             {
-                CanExecute = EmbeddedData.GetInt(2) != 0
+                CanExecute = ResourceTables.GetInt(2) != 0
             };
 
             ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
@@ -192,7 +192,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 var timeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
 
                 Title = string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)
-                    ? Translation.Current[ResourceStrings.Lookup(35306)]
+                    ? Translation.Current[StringResources.GetStringResource(35306)]
                     : base.State.EditedTimeline.DisplayName;
                 UpdateInterval = base.State.EditedTimeline.UpdateInterval
                     .TotalSeconds.ToString(CultureInfo.InvariantCulture);
@@ -202,30 +202,30 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
                 }
 
-                isViewLoaded = EmbeddedData.GetInt(2) != 0;
+                isViewLoaded = ResourceTables.GetInt(2) != 0;
                 Authenticate();
-                TestConnectionCommand.CanExecute = EmbeddedData.GetInt(3) != 0;
+                TestConnectionCommand.CanExecute = ResourceTables.GetInt(3) != 0;
             }
         }
 
         private async void Authenticate()
         {
             Error = null;
-            ConnectionStatusVisible = EmbeddedData.GetInt(3) != 0;
-            NoCalendarsSelectedMessageVisible = EmbeddedData.GetInt(3) != 0;
+            ConnectionStatusVisible = ResourceTables.GetInt(3) != 0;
+            NoCalendarsSelectedMessageVisible = ResourceTables.GetInt(3) != 0;
             try
             {
-                IsRefreshing = EmbeddedData.GetInt(2) != 0;
+                IsRefreshing = ResourceTables.GetInt(2) != 0;
 
-                ShowCancelButton = EmbeddedData.GetInt(2) != 0;
+                ShowCancelButton = ResourceTables.GetInt(2) != 0;
                 cancellationTokenSource = new CancellationTokenSource();
                 await authentication
-                    .RefreshTokenSilentlyAsync((isViewLoaded ? 1 : 0) == EmbeddedData.GetInt(3), cancellationTokenSource.Token)
-                    .ConfigureAwait(EmbeddedData.GetInt(3) != 0);
+                    .RefreshTokenSilentlyAsync((isViewLoaded ? 1 : 0) == ResourceTables.GetInt(3), cancellationTokenSource.Token)
+                    .ConfigureAwait(ResourceTables.GetInt(3) != 0);
                 await LoadCalendarList()
-                    .ConfigureAwait(EmbeddedData.GetInt(3) != 0);
+                    .ConfigureAwait(ResourceTables.GetInt(3) != 0);
 
-                IsAuthSuccess = EmbeddedData.GetInt(2) != 0;
+                IsAuthSuccess = ResourceTables.GetInt(2) != 0;
             }
             catch (Exception ex)
             {
@@ -233,15 +233,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 Application.Current.Dispatcher.Invoke<bool>(EnableTestConnection);
 
-                CalendarListVisible = EmbeddedData.GetInt(3) != 0;
-                ConnectionStatusVisible = EmbeddedData.GetInt(2) != 0;
-                IsAuthSuccess = EmbeddedData.GetInt(3) != 0;
+                CalendarListVisible = ResourceTables.GetInt(3) != 0;
+                ConnectionStatusVisible = ResourceTables.GetInt(2) != 0;
+                IsAuthSuccess = ResourceTables.GetInt(3) != 0;
                 ApplicationLog.WriteError(ex);
             }
             finally
             {
-                ShowCancelButton = EmbeddedData.GetInt(3) != 0;
-                IsRefreshing = EmbeddedData.GetInt(3) != 0;
+                ShowCancelButton = ResourceTables.GetInt(3) != 0;
+                IsRefreshing = ResourceTables.GetInt(3) != 0;
                 cancellationTokenSource = null;
             }
         }
@@ -257,12 +257,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     if (timeline.SelectedCalendars.Contains(item.Id))
                     {
-                        item.IsChecked = EmbeddedData.GetInt(2) != 0;
+                        item.IsChecked = ResourceTables.GetInt(2) != 0;
                     }
                 });
             }
 
-            CalendarListVisible = EmbeddedData.GetInt(2) != 0;
+            CalendarListVisible = ResourceTables.GetInt(2) != 0;
         }
 
         public override Task<bool> CanMoveToNextPage()
@@ -277,7 +277,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
             }
 
-            return ColorHelper.RgbValuesToColor((byte)EmbeddedData.GetInt(12), (byte)EmbeddedData.GetInt(13), (byte)EmbeddedData.GetInt(14));
+            return ColorHelper.RgbValuesToColor((byte)ResourceTables.GetInt(12), (byte)ResourceTables.GetInt(13), (byte)ResourceTables.GetInt(14));
         }
 
         private bool SaveTimeline()
@@ -286,17 +286,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 var timeline = State.EditedTimeline != null
                     ? (ExchangeCalendarTimeline)State.EditedTimeline
-                    : (ExchangeCalendarTimeline)timelineFactory.Create(ResourceStrings.Lookup(34907), ResourceStrings.Lookup(34907));
+                    : (ExchangeCalendarTimeline)timelineFactory.Create(StringResources.GetStringResource(34907), StringResources.GetStringResource(34907));
 
                 if (State.EditedTimeline == null)
                 {
-                    timeline.SourceTypeName = ResourceStrings.Lookup(34907);
+                    timeline.SourceTypeName = StringResources.GetStringResource(34907);
                 }
                 timeline.DisplayName = !string.IsNullOrEmpty(Title)
                     ? Title
-                    : Translation.Current[ResourceStrings.Lookup(34937)];
+                    : Translation.Current[StringResources.GetStringResource(34937)];
                 timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval)
-                    ? EmbeddedData.GetInt(15)
+                    ? ResourceTables.GetInt(15)
                     : int.Parse(UpdateInterval));
 
                 timeline.Color = GetColorForTimeline();
@@ -309,8 +309,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     timeline.SerializedTokenCache = credentials.SerializedTokenCache.Select(a => (int)a).ToArray();
                 }
 
-                ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)timeline.Properties).TryRemove(ResourceStrings.Lookup(34976), out _);
-                ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)timeline.Properties).TryRemove(ResourceStrings.Lookup(34987), out _);
+                ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)timeline.Properties).TryRemove(StringResources.GetStringResource(34976), out _);
+                ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)timeline.Properties).TryRemove(StringResources.GetStringResource(34987), out _);
 
                 timeline.SourceAddress = "";
 
@@ -318,13 +318,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 if (!selectedCalendars.Any())
                 {
                     ViewHelper.ShowMessage(Application.Current.MainWindow,
-                        Translation.Current[ResourceStrings.Lookup(35005)],
-                        Translation.Current[ResourceStrings.Lookup(35017)], MessageButtons.Ok);
-                    NoCalendarsSelectedMessageVisible = EmbeddedData.GetInt(2) != 0;
-                    return EmbeddedData.GetInt(3) != 0;
+                        Translation.Current[StringResources.GetStringResource(35005)],
+                        Translation.Current[StringResources.GetStringResource(35017)], MessageButtons.Ok);
+                    NoCalendarsSelectedMessageVisible = ResourceTables.GetInt(2) != 0;
+                    return ResourceTables.GetInt(3) != 0;
                 }
 
-                NoCalendarsSelectedMessageVisible = EmbeddedData.GetInt(3) != 0;
+                NoCalendarsSelectedMessageVisible = ResourceTables.GetInt(3) != 0;
                 timeline.SelectedCalendars = selectedCalendars.Select(a => a.Id).ToArray();
 
                 if (State.EditedTimeline == null)
@@ -336,14 +336,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     State.UpdateTimeline(timeline);
                 }
 
-                return EmbeddedData.GetInt(2) != 0;
+                return ResourceTables.GetInt(2) != 0;
             }
             catch (Exception ex)
             {
-                IsAuthSuccess = EmbeddedData.GetInt(3) != 0;
+                IsAuthSuccess = ResourceTables.GetInt(3) != 0;
                 Error = ex;
 
-                return EmbeddedData.GetInt(3) != 0;
+                return ResourceTables.GetInt(3) != 0;
             }
         }
 
@@ -352,7 +352,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             return null;
         }
 
-        public override bool IsLastPage => EmbeddedData.GetInt(2) != 0;
+        public override bool IsLastPage => ResourceTables.GetInt(2) != 0;
 
         protected override void OnCancel()
         {
@@ -370,7 +370,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private bool EnableTestConnection()
         {
-            return TestConnectionCommand.CanExecute = EmbeddedData.GetInt(2) != 0;
+            return TestConnectionCommand.CanExecute = ResourceTables.GetInt(2) != 0;
         }
 
         private bool CanMoveNext()
@@ -379,15 +379,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
            {
                 if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                 {
-                    UpdateInterval = ResourceStrings.Lookup(35597);
+                    UpdateInterval = StringResources.GetStringResource(35597);
                 }
                 if (!SaveTimeline())
                 {
-                    ConnectionStatusVisible = (NoCalendarsSelectedMessageVisible ? 1 : 0) == EmbeddedData.GetInt(3);
-                    return EmbeddedData.GetInt(3) != 0;
+                    ConnectionStatusVisible = (NoCalendarsSelectedMessageVisible ? 1 : 0) == ResourceTables.GetInt(3);
+                    return ResourceTables.GetInt(3) != 0;
                 }
 
-                return EmbeddedData.GetInt(2) != 0;
+                return ResourceTables.GetInt(2) != 0;
             });
         }
     }
