@@ -107,7 +107,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     Activity activity = getNewActivity();
                     activity.SourceId = office365Iten.Id;
-                    activity.DisplayName = office365Iten.Subject + (string.IsNullOrEmpty(office365Iten.Location?.DisplayName) ? "" : $" [{office365Iten.Location.DisplayName}]") + (office365Iten.Categories != null && office365Iten.Categories.Count > 0 ? $" ({string.Join(", ", (List<object>)office365Iten.Categories)})" : "");
+                    activity.DisplayName = office365Iten.Subject + (string.IsNullOrEmpty(office365Iten.Location?.DisplayName) ? "" : $" [{office365Iten.Location.DisplayName}]") + (office365Iten.Categories != null && office365Iten.Categories.Count > 0 ? $" ({string.Join(", ", office365Iten.Categories)})" : "");
                     var subject = office365Iten.Subject;
                     activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);
                     activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(subject);

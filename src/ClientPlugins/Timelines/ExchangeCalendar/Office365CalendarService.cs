@@ -58,8 +58,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
       foreach (Office365CalendarData calendar in office365CalendarDataList)
       {
-        CalendarItem[] arrayAsync = await GetCalendarItems(calendar.Id, from, to).ToArrayAsync();
-        yield return new CalendarWithItems(calendar, arrayAsync);
+        CalendarItem[] items = await GetCalendarItems(calendar.Id, from, to).ToArrayAsync();
+        yield return new CalendarWithItems(calendar, items);
       }
 
       async IAsyncEnumerable<CalendarItem> GetCalendarItems(string calendarId, DateTime itemsFrom, DateTime itemsTo)

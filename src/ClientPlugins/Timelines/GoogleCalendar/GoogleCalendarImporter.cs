@@ -78,17 +78,17 @@ public class GoogleCalendarImporter
                         if (!calendarEvent.IsAllDay)
                         {
                             activity.StartTime =
-                                (DateTimeOffset)(from > calendarEvent.StartTime.DateTime
+                                from > calendarEvent.StartTime.DateTime
                                     ? from
-                                    : calendarEvent.StartTime.DateTime);
-                            activity.EndTime = (DateTimeOffset)(to < calendarEvent.EndTime.DateTime
+                                    : calendarEvent.StartTime.DateTime;
+                            activity.EndTime = to < calendarEvent.EndTime.DateTime
                                 ? to
-                                : calendarEvent.EndTime.DateTime);
+                                : calendarEvent.EndTime.DateTime;
                         }
                         else
                         {
-                            activity.StartTime = (DateTimeOffset)from;
-                            activity.EndTime = (DateTimeOffset)to;
+                            activity.StartTime = from;
+                            activity.EndTime = to;
                             activity.IsActive = false;
                         }
 

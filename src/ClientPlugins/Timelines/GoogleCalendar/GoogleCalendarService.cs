@@ -46,14 +46,13 @@ public class GoogleCalendarService
             {
                 Google.Apis.Calendar.v3.CalendarService.Scope.CalendarReadonly
             };
-            var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+            return await GoogleWebAuthorizationBroker.AuthorizeAsync(
                     clientSecrets,
                     scopes,
                     timelineKey,
                     cancellationToken,
                     this.dataStore)
                 .ConfigureAwait(false);
-            return credential;
         }
         catch (ArgumentException)
         {
@@ -80,10 +79,8 @@ public class GoogleCalendarService
         }
 
         using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
-        var items =
-            await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors)
-                .ConfigureAwait(false);
-        return items;
+        return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors)
+            .ConfigureAwait(false);
     }
 
     private async Task UpdateColors(string timelineKey)
@@ -95,13 +92,12 @@ public class GoogleCalendarService
     private async Task<Google.Apis.Calendar.v3.CalendarService> GetCalendarServiceAsync(string timelineKey)
     {
         var credential = await this.GetCredentialsAsync(timelineKey, CancellationToken.None);
-        var service = new Google.Apis.Calendar.v3.CalendarService(new BaseClientService.Initializer()
+        return new Google.Apis.Calendar.v3.CalendarService(new BaseClientService.Initializer()
         {
             HttpClientInitializer = credential,
             BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_API_URL"),
             ApplicationName = Resources.ApplicationName
         });
-        return service;
     }
 
     private System.Windows.Media.Color ToMediaColor(int argb)

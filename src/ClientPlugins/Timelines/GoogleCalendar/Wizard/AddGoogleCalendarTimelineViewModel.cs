@@ -211,7 +211,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             return oAuthCredential != null;
         }
-        public override async Task<bool> CanMoveToNextPage() => await Task.Factory.StartNew((Func<bool>) CanMoveNext_UI);
+        public override async Task<bool> CanMoveToNextPage() => await Task.Factory.StartNew(CanMoveNext_UI);
 
         private bool CanMoveNext()
         {
@@ -232,9 +232,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             else
                 timeline = (GoogleCalendarTimeline) this.State.EditedTimeline;
 
-            GoogleCalendarTimeline t = timeline;
-            t.DisplayName = String.IsNullOrEmpty(this.Title) ? Translation.Current[Resources.DefaultTimelineTitle] : this.Title;
-            t.UpdateInterval = TimeSpan.FromMinutes(5);
+            timeline.DisplayName = String.IsNullOrEmpty(this.Title) ? Translation.Current[Resources.DefaultTimelineTitle] : this.Title;
+            timeline.UpdateInterval = TimeSpan.FromMinutes(5);
             var selectedCalendars = 
                 (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(a => a.IsChecked).ToArray();
             if (!selectedCalendars.Any())
@@ -243,11 +242,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 this.ConnectionStatusVisible = true;
                 return false;
             }
-            t.CalendarsToShow = selectedCalendars.Select(c => c.Id).ToArray();
+            timeline.CalendarsToShow = selectedCalendars.Select(c => c.Id).ToArray();
             if (this.State.EditedTimeline == null)
-                this.State.AddTimeline(t);
+                this.State.AddTimeline(timeline);
             else
-                this.State.UpdateTimeline(t);
+                this.State.UpdateTimeline(timeline);
 
             return true;
         }

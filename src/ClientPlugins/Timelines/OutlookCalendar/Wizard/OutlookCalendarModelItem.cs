@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             get => _outlookCalendarFolder;
             set
             {
-                if ((object)_outlookCalendarFolder == (object)value)
+                if (_outlookCalendarFolder == value)
                     return;
                 _outlookCalendarFolder = value;
                 OnPropertyChanged("OutlookCalendarFolder");
