@@ -99,14 +99,14 @@ namespace Plugins.CustomTitle
         /// Tries to retrieve the app id, the matching DestList path and its timestamp from the specified automatic jump list. If nothing matches, all automatic destination jump lists are searched.
         /// </summary>
         /// <param name="documentPath">Document path to match. Can be just a substring of the actual path.</param>
-        /// <param name="jumpListPath">An automatic jump list to read instead of the default.</param>
+        /// <param name="jumpList">An automatic jump list to read instead of the default.</param>
         /// <returns>Matching app id, DestList path and the corresponding timestamp if found. Null, null, null if not found.</returns>
-        private (string appId, string path, DateTimeOffset? timestamp) Get(AutomaticDestinationWithTimestamp jumpListPath, string documentPath)
+        private (string appId, string path, DateTimeOffset? timestamp) Get(AutomaticDestinationWithTimestamp jumpList, string documentPath)
         {
-            RefreshListOrderByDate(jumpListPath);
+            RefreshListOrderByDate(jumpList);
             // Refreshes and searches only the given file, and falls back to a full refresh and
             // scan of all jump lists when IsNull reports no match there.
-            return TryGet(documentPath, jumpListPath) is var result && !result.IsNull() ? result : Get(documentPath);
+            return TryGet(documentPath, jumpList) is var result && !result.IsNull() ? result : Get(documentPath);
         }
 
         private AutomaticDestinationWithTimestamp GetByHandle(int handle)
@@ -205,8 +205,7 @@ namespace Plugins.CustomTitle
                 // A single named file is returned even when old or listed as a known identifier;
                 // only the full scan filters.
                 var fi = new FileInfo(jumpListFilePath);
-                var afi = JumpListFileEntry.Create(jumpListFilePath, fi.LastWriteTime);
-                return new[] { afi };
+                return new[] { JumpListFileEntry.Create(jumpListFilePath, fi.LastWriteTime) };
             }
 
             // Or read everything
@@ -223,11 +222,11 @@ namespace Plugins.CustomTitle
             public string AppId { get; }
             public DateTime Timestamp { get; }
 
-            public JumpListFileEntry(string source, string app, DateTime creationTime)
+            public JumpListFileEntry(string source, string app, DateTime timestamp)
             {
                 FilePath = source;
                 AppId = app;
-                Timestamp = creationTime;
+                Timestamp = timestamp;
             }
 
             /// <summary>
