@@ -1,4 +1,4 @@
-// Replacement for the JumpList library (not served by any registry), written from its callers in 005: reads the
+// Replacement for the JumpList library (not served by any registry), written from its callers in the CustomTitle plug-in: reads the
 // DestList stream of an automatic-destinations jump list (an OLE compound file) over OpenMcdf.
 using System.IO;
 using System.Text;
